@@ -244,6 +244,10 @@ namespace CommunicationLayer_GWPAuth
                 m_objEventArgs.m_strResultData = "";
                 m_objEventArgs.m_bResult = false;
             }
+
+            // The worker clears CancellationPending before RunWorkerCompleted runs, so a
+            // cancellation is handed on as e.Cancelled.
+            e.Cancel = m_objBackgroundWorker.CancellationPending;
         }
 
         void m_objBackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -251,13 +255,13 @@ namespace CommunicationLayer_GWPAuth
         }
 
         /// <summary>
-        /// Cancellation suppresses the callback only. DoWork never checks CancellationPending, so
-        /// the request still runs to completion.
+        /// Cancellation suppresses the callback only. DoWork reads CancellationPending only after
+        /// the call, so the request still runs to completion.
         /// </summary>
         void m_objBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {   
             //Call the user function
-            if (!m_objBackgroundWorker.CancellationPending)
+            if (!e.Cancelled)
             {
                 m_CallbackFunction(this, m_objEventArgs);
             }

@@ -1,5 +1,5 @@
 using System;
-using Quatefen_Secure_Mail.Call_Quatefen_Backend;
+using KSecure;
 using System.Collections.Generic;
 using System.IO;
 using System.Configuration.Install;

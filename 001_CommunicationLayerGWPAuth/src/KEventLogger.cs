@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunicationLayer_GWPAuth;
 
-namespace ScreenWaterMark
+namespace KSecure
 {
     public class KEventLogger
     {
