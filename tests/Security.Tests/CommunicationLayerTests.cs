@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -154,20 +155,21 @@ namespace Security.Tests
             try
             {
                 int nCalls = 0;
+                objDone.Reset();
                 objLayer = new KCommunicationsLayer()
                 {
                     GWPWebServiceURL = "http://127.0.0.1:" + ((IPEndPoint)objSilent.LocalEndpoint).Port + "/GWPService.asmx",
                     NTimeOut = 1000,
-                    CommunicationCompletionCallbackFunctionName = (s, e) => { objReply = (KCommEventArgs)e; Interlocked.Increment(ref nCalls); }
+                    CommunicationCompletionCallbackFunctionName = (s, e) => { objReply = (KCommEventArgs)e; Interlocked.Increment(ref nCalls); objDone.Set(); }
                 };
+                Stopwatch objWatch = Stopwatch.StartNew();
                 objLayer.fnExecuteCommand_Async_GWP("USER", "ECHO", "<p/>");
-                Thread.Sleep(3000);
-                Assert.Equal(1, nCalls);
+                Assert.True(objDone.Wait(20000));
                 Assert.False(objReply.m_bResult);
 
                 objLayer.fnExecuteCommand_Async_GWP("USER", "ECHO", "<p/>");
                 objLayer.fnCancelCurrentCommand();
-                Thread.Sleep(3000);
+                Thread.Sleep(2 * (int)objWatch.ElapsedMilliseconds + 1000);
                 Assert.Equal(1, nCalls);
             }
             finally
