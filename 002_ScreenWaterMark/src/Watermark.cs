@@ -68,6 +68,7 @@ namespace ScreenWaterMark
             base.OnPaint(e);
             float fCellWidth = Math.Max(ClientSize.Width / 3f, 1);
             string[] astrLines = WordWrapHelper.WordWrap(m_strText, fCellWidth, Font);
+            string strCell = string.Join(Environment.NewLine, astrLines);
             float fCellHeight = (astrLines.Length + 2) * Font.GetHeight(e.Graphics);
             using (Brush objBrush = new SolidBrush(ForeColor))
             {
@@ -75,7 +76,7 @@ namespace ScreenWaterMark
                 {
                     for (float fX = 0; fX < ClientSize.Width; fX += fCellWidth)
                     {
-                        e.Graphics.DrawString(string.Join(Environment.NewLine, astrLines), Font, objBrush, fX, fY);
+                        e.Graphics.DrawString(strCell, Font, objBrush, fX, fY);
                     }
                 }
             }
