@@ -63,7 +63,10 @@ namespace CommunicationLayer_GWPAuth
                 string strResponse = "";
                 if (!String.IsNullOrEmpty(strXMLData))
                 {
-                    KSecure.SymmIOS.Decrypt( strXMLData, KSecure.Constants.IOSEXCHANGE, out strResponse);
+                    if (!KSecure.SymmIOS.Decrypt( strXMLData, KSecure.Constants.IOSEXCHANGE, out strResponse))
+                    {
+                        m_bResult = false;
+                    }
                 }
                 
                 m_strResultData = strResponse;
@@ -71,7 +74,7 @@ namespace CommunicationLayer_GWPAuth
             }
             catch
             {
-
+                m_bResult = false;
             }
         }
 
@@ -153,6 +156,7 @@ namespace CommunicationLayer_GWPAuth
             {
                 bResult = false;
             }
+            m_bResult = bResult;
             return bResult;
         }
 

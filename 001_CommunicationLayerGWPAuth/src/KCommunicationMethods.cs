@@ -192,6 +192,9 @@ namespace CommunicationLayer_GWPAuth
                     }
                     if (bToContinue)
                     {
+                        // Only a usable public key, or a server that does not know the command,
+                        // makes the keys worth keeping.
+                        bResult = false;
                         strActionName = "CLIENT";
                         strCommand = "GET_SERVER_PUBLIC_KEY";
                         String strKey = KCommunicationUtility.fnRandomString(32, false);
@@ -200,13 +203,15 @@ namespace CommunicationLayer_GWPAuth
 
                         String strParam = "<parameters><client_pk>" + strEncryptedClientKey + "</client_pk><client_name>" + strEncryptedClientName + @"</client_name><key>" + KCommunicationUtility.fnConvertToBase64ForUTF8(strKey) + @"</key></parameters>";
 
-                        if (!strServerUrl.EndsWith("/gwpservice.asmx", StringComparison.OrdinalIgnoreCase))
+                        // The keys stay filed under the address the caller gave.
+                        String strServiceUrl = strServerUrl;
+                        if (!strServiceUrl.EndsWith("/gwpservice.asmx", StringComparison.OrdinalIgnoreCase))
                         {
-                            strServerUrl += "/GWPService.asmx";
+                            strServiceUrl += "/GWPService.asmx";
                         }
                         KCommEventArgs objResult = new KCommunicationsLayer()
                         {
-                            GWPWebServiceURL = strServerUrl
+                            GWPWebServiceURL = strServiceUrl
                         }.fnExecuteCommand_Sync_GWP(strActionName, strCommand, strParam, false,0);
 
                         if (objResult.m_bResult)
@@ -399,7 +404,7 @@ namespace CommunicationLayer_GWPAuth
                 }
                 else
                 {
-                    strResult = @"<gwp><result>false</result><message>" + strError + @"</message><data></data></gwp>";
+                    strResult = @"<gwp><result>false</result><message>" + System.Security.SecurityElement.Escape(strError) + @"</message><data></data></gwp>";
                 }
             }
             catch (Exception)

@@ -173,8 +173,10 @@ namespace CommunicationLayer_GWPAuth
             {
                 if (!String.IsNullOrEmpty(strKey))
                 {
-                    RSACryptoServiceProvider rsaProv = new RSACryptoServiceProvider();
-                    rsaProv.FromXmlString(strKey);
+                    using (RSACryptoServiceProvider rsaProv = new RSACryptoServiceProvider())
+                    {
+                        rsaProv.FromXmlString(strKey);
+                    }
                     //If we're here, then the passed string was a correct RSA' xml key
                     bResult = true;
                 }

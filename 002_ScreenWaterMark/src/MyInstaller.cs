@@ -32,6 +32,7 @@ namespace ScreenWaterMark
             try
             {
                 var appPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quatefen"), "swm.log");
+                Directory.CreateDirectory(Path.GetDirectoryName(appPath));
                 m_EventLogger = new KEventLogger(appPath);
                 m_EventLogger.FileSizeInKb = 2048;
                 m_EventLogger.NoOfBackups = 5;
@@ -47,12 +48,13 @@ namespace ScreenWaterMark
                 {
                     m_EventLogger.fnLog("appPath found: " + exePath, KEventLogger.INFORMATION, false);
                     // UseShellExecute must stay true for the runas verb to raise an elevation
-                    // prompt. /F replaces an existing LaunchSWM task so a reinstall does not fail,
-                    // and /RL HIGHEST runs the tool elevated.
+                    // prompt. The path is quoted inside /TR so that a space in it does not split
+                    // the task's command. /F replaces an existing LaunchSWM task so a reinstall
+                    // does not fail, and /RL HIGHEST runs the tool elevated.
                     var psi = new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = "schtasks",
-                        Arguments = "/Create /SC ONCE /TN \"LaunchSWM\" /TR \"" + exePath + "\" /ST 00:00 /RL HIGHEST /F",
+                        Arguments = "/Create /SC ONCE /TN \"LaunchSWM\" /TR \"\\\"" + exePath + "\\\"\" /ST 00:00 /RL HIGHEST /F",
                         UseShellExecute = true,
                         Verb = "runas"
                     };
@@ -80,6 +82,7 @@ namespace ScreenWaterMark
             try
             {
                 var appPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quatefen"), "swm.log");
+                Directory.CreateDirectory(Path.GetDirectoryName(appPath));
                 m_EventLogger = new KEventLogger(appPath);
                 m_EventLogger.FileSizeInKb = 2048;
                 m_EventLogger.NoOfBackups = 5;

@@ -101,7 +101,7 @@ namespace GWPServer
             objContext.Response.Close();
         }
 
-        private string fnExecute(string strRoot, string strObjectName, string strCommand, string strXMLParameters, string strOwnUrl)
+        protected virtual string fnExecute(string strRoot, string strObjectName, string strCommand, string strXMLParameters, string strOwnUrl)
         {
             if (strObjectName == "CLIENT" && strCommand == "GET_APPLIANCE_VERSION")
             {

@@ -51,6 +51,25 @@ namespace Security.Tests
             return new KCommunicationKeys("client@security.tests", "https://gwp.service.example/gwpservice.asmx");
         }
 
+        /// <summary>
+        /// A server that tells its version but refuses to hand out its public key.
+        /// </summary>
+        private class KeylessServer : GWPStandInServer
+        {
+            public KeylessServer(int nPort) : base(nPort)
+            {
+            }
+
+            protected override string fnExecute(string strRoot, string strObjectName, string strCommand, string strXMLParameters, string strOwnUrl)
+            {
+                if (strCommand == "GET_SERVER_PUBLIC_KEY")
+                {
+                    return "<gwp><result>false</result><message>no key here</message><data/></gwp>";
+                }
+                return base.fnExecute(strRoot, strObjectName, strCommand, strXMLParameters, strOwnUrl);
+            }
+        }
+
         [Fact]
         public void SecureExchange_LoadsServerKeyAndReturnsDecryptedReply()
         {
@@ -65,6 +84,30 @@ namespace Security.Tests
             Assert.Equal(new Version("5.6.17.0"), objServerKey.ServerVersion);
             Assert.True(objServerKey.ServerSupports);
             Assert.Contains("<Modulus>", objServerKey.PublicKey);
+
+            // An address without the service path: the keys are filed under it as given.
+            string strBareUrl = m_objServer.Url + "gwp";
+            objLayer.GWPWebServiceURL = strBareUrl;
+            objResult = objLayer.fnExecuteCommand_Sync_GWP("USER", "ECHO", "<p>bare</p>");
+            Assert.True(objResult.m_bResult, objResult.m_strMessage);
+            Assert.Equal("<p>bare</p>", objResult.m_strResultData);
+            Assert.True(objKeys.UrlToServerKeys[strBareUrl].ServerSupports);
+
+            // A server whose key cannot be had: its refusal is the result and no keys are kept.
+            KeylessServer objKeyless = new KeylessServer(Loopback.FreePort());
+            objKeyless.fnStart();
+            try
+            {
+                objLayer.GWPWebServiceURL = objKeyless.Url + "GWPService.asmx";
+                objResult = objLayer.fnExecuteCommand_Sync_GWP("USER", "ECHO", "<p/>");
+                Assert.False(objResult.m_bResult);
+                Assert.Equal("no key here", objResult.m_strMessage);
+                Assert.False(objKeys.UrlToServerKeys.ContainsKey(objLayer.GWPWebServiceURL));
+            }
+            finally
+            {
+                objKeyless.fnStop();
+            }
         }
 
         [Fact]
@@ -119,16 +162,20 @@ namespace Security.Tests
 
             string strTypeOne = "<gwp><response>" + SymmIOS.Encrypt("type one reply", Constants.IOSEXCHANGE) + "</response></gwp>";
             Assert.Equal("type one reply", objLayer.fnExecuteCommand_Sync_GWP("USER", "ECHO", strTypeOne, false, 1).m_strResultData);
+            // A payload that does not decrypt makes the result a failure.
+            string strWrongKey = "<gwp><response>" + SymmIOS.Encrypt("type one reply", "another key") + "</response></gwp>";
+            Assert.False(objLayer.fnExecuteCommand_Sync_GWP("USER", "ECHO", strWrongKey, false, 1).m_bResult);
 
             string strSecured = "<gwp><name>app</name><token>" + SymmIOS.Encrypt("session key", "app") + "</token><response>"
                 + SymmIOS.Encrypt("client reply", "session key") + "</response></gwp>";
             Assert.Equal("client reply", objLayer.fnExecuteCommand_Sync_GWP("USER", "ECHO", strSecured, true).m_strResultData);
 
-            // A token made for another name yields no data.
+            // A token made for another name yields no data and a failed result.
             KCommEventArgs objArgs = new KCommEventArgs();
             Assert.False(objArgs.fnParseResultForClients("<gwp><result>true</result><message/><data><gwp><name>app</name><token>"
                 + SymmIOS.Encrypt("session key", "other") + "</token><response>x</response></gwp></data></gwp>"));
             Assert.Equal("", objArgs.m_strResultData);
+            Assert.False(objArgs.m_bResult);
 
             // The default parser: result text in any case, CDATA data taken as text.
             objArgs.fnParseResult("<gwp><result>FALSE</result><message>m</message><data><![CDATA[<x/>]]></data></gwp>");

@@ -98,7 +98,8 @@ namespace Security.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Loopback.RepositoryRoot(), "stubs") + Path.PathSeparator + strOldPath);
             try
             {
-                Directory.CreateDirectory(Path.Combine(m_strDir, "Quatefen"));
+                // A first install: the Quatefen folder for the log is not there yet.
+                string strLogFile = Path.Combine(m_strDir, "Quatefen", "swm.log");
                 string strExeDir = Path.GetDirectoryName(typeof(MyInstaller).Assembly.Location);
                 string strTasks = Path.Combine(m_strDir, "schtasks", "tasks");
                 MyInstaller objInstaller = new MyInstaller();
@@ -111,16 +112,15 @@ namespace Security.Tests
                 {
                     Thread.Sleep(100);
                 }
-                Assert.Equal("LaunchSWM\t" + Path.Combine(strExeDir, "SWMG.exe") + "\n", File.ReadAllText(strTasks));
+                Assert.Equal("LaunchSWM\t\"" + Path.Combine(strExeDir, "SWMG.exe") + "\"\n", File.ReadAllText(strTasks));
+                Assert.Contains("appPath found: " + Path.Combine(strExeDir, "SWMG.exe"), File.ReadAllText(strLogFile));
 
                 string strInstallState = Path.Combine(strExeDir, "SWMG.InstallState");
                 File.WriteAllText(strInstallState, "");
+                Directory.Delete(Path.GetDirectoryName(strLogFile), true);
                 objInstaller.Uninstall(objState);
                 Assert.False(File.Exists(strInstallState));
-
-                string strLog = File.ReadAllText(Path.Combine(m_strDir, "Quatefen", "swm.log"));
-                Assert.Contains("appPath found: " + Path.Combine(strExeDir, "SWMG.exe"), strLog);
-                Assert.Contains("Uninstalling .InstallState file", strLog);
+                Assert.Contains("Uninstalling .InstallState file", File.ReadAllText(strLogFile));
             }
             finally
             {
