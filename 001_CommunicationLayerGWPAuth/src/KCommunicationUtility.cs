@@ -68,7 +68,7 @@ namespace CommunicationLayer_GWPAuth
                 for (int i = 0; i <= (size - 1); i++)
                 {
                     int nRand = fnNextRandom(10);
-                    char ch = Convert.ToChar(Convert.ToInt32(Math.Floor((decimal)((double)((26 * nRand) / 10) + 65))));
+                    char ch = (char)('A' + (26 * nRand) / 10);
                     builder.Append(ch);
                 }
                 if (lowerCase)
