@@ -21,7 +21,7 @@ namespace CommunicationLayer_GWPAuth
 
                 string strResultFromServer = xmlResult.SelectSingleNode("/gwp/result").InnerText;
                 string strMessageFromServer = xmlResult.SelectSingleNode("/gwp/message").InnerText;
-                string strXMLData = xmlResult.SelectSingleNode("/gwp/data").InnerXml.ToString();
+                string strXMLData = xmlResult.SelectSingleNode("/gwp/data").InnerXml;
                 if(strXMLData.StartsWith( "<![CDATA[" ,StringComparison.OrdinalIgnoreCase))
                 {
                     strXMLData = xmlResult.SelectSingleNode("/gwp/data").InnerText;
@@ -53,7 +53,7 @@ namespace CommunicationLayer_GWPAuth
                 string strXMLData = "";
                 if (xmlResult.SelectSingleNode("gwp/data/gwp/response") !=  null)
                 {
-                    strXMLData = xmlResult.SelectSingleNode("gwp/data/gwp/response").InnerXml.ToString();
+                    strXMLData = xmlResult.SelectSingleNode("gwp/data/gwp/response").InnerXml;
                 }
                 if (strResultFromServer.ToLower() == "false")
                     m_bResult = false;
@@ -89,7 +89,7 @@ namespace CommunicationLayer_GWPAuth
 
                 string strResultFromServer = xmlResult.SelectSingleNode("/gwp/result").InnerText;
                 string strMessageFromServer = xmlResult.SelectSingleNode("/gwp/message").InnerText;
-                string strXMLData = xmlResult.SelectSingleNode("/gwp/data").InnerXml.ToString();
+                string strXMLData = xmlResult.SelectSingleNode("/gwp/data").InnerXml;
                 if (strResultFromServer.ToLower() == "false")
                     m_bResult = false;
                 else
@@ -104,21 +104,21 @@ namespace CommunicationLayer_GWPAuth
                     string strName  ="";
                     if(xmName != null)
                     {
-                        strName = xmName.InnerText.ToString();
+                        strName = xmName.InnerText;
                     }
 
                     string strToken = "";
                     XmlNode xmlToken = xmlData.SelectSingleNode("/gwp/token");
                     if (xmlToken != null)
                     {
-                        strToken = xmlToken.InnerText.ToString();
+                        strToken = xmlToken.InnerText;
                     }
 
                     string strResponse = "";
                     XmlNode xmlResponse = xmlData.SelectSingleNode("/gwp/response");
                     if (xmlResponse != null)
                     {
-                        strResponse = xmlResponse.InnerText.ToString();
+                        strResponse = xmlResponse.InnerText;
                     }
 
                     string strDecryptKey = "";
@@ -127,11 +127,11 @@ namespace CommunicationLayer_GWPAuth
                         KSecure.SymmIOS.Decrypt(strToken, strName, out strDecryptKey);
                         if ((strDecryptKey != null) && (strDecryptKey.Length > 0))
                         {
-                            string strResult1 = "";
-                            KSecure.SymmIOS.Decrypt(strResponse, strDecryptKey, out strResult1);
-                            if((strResult1 != null) && (strResult1.Length > 0))
+                            string strDecryptedResponse = "";
+                            KSecure.SymmIOS.Decrypt(strResponse, strDecryptKey, out strDecryptedResponse);
+                            if((strDecryptedResponse != null) && (strDecryptedResponse.Length > 0))
                             {
-                                m_strResultData = strResult1;
+                                m_strResultData = strDecryptedResponse;
                                 bResult = true;
                             }
                             else
@@ -170,7 +170,7 @@ namespace CommunicationLayer_GWPAuth
 
                 string strResultFromServer = xmlResult.SelectSingleNode("/gms/result").InnerText;
                 string strMessageFromServer = xmlResult.SelectSingleNode("/gms/message").InnerText;
-                string strXMLData = xmlResult.SelectSingleNode("/gms/data").InnerXml.ToString();
+                string strXMLData = xmlResult.SelectSingleNode("/gms/data").InnerXml;
                 if (strResultFromServer.ToLower() == "false")
                     m_bResult = false;
                 else
