@@ -400,7 +400,7 @@ namespace CommunicationLayer_GWPAuth
 
                 if (fnSetCredentialsAndProxyGWP(objService) != 0)
                 {
-                    strProxySettingsError = "Failed to set credentials and proxy for web service client"; //Failed to set credentials and proxy for web service client
+                    strProxySettingsError = "Failed to set credentials and proxy for web service client";
                     if (eventLogger != null)
                     {
                         eventLogger.fnLog("Failed to set credentials and proxy for web service client.", KEventLogger.ERROR, false, null);
@@ -416,7 +416,7 @@ namespace CommunicationLayer_GWPAuth
                 
                 if (fnSetGivenProxy(objService, eventLogger) != 0)
                 {
-                    strProxySettingsError = "Failed to set given proxy and credentials for web service client"; //Failed to set credentials and proxy for web service client
+                    strProxySettingsError = "Failed to set given proxy and credentials for web service client";
                     if (eventLogger != null)
                     {
                         eventLogger.fnLog("Failed to set credentials and proxy for web service client.", KEventLogger.ERROR, false, null);
@@ -478,7 +478,7 @@ namespace CommunicationLayer_GWPAuth
                         string strResult = "";
                         // Stays false for plain requests, so their failures never trigger a key
                         // refresh.
-                        bool bRequestSent = false;
+                        bool bSecureRequest = false;
 
                         // These two commands skip fnShouldCommunicateSecurely and are always sent
                         // as given.
@@ -491,7 +491,7 @@ namespace CommunicationLayer_GWPAuth
                         {
                             //Check whether required to communicate securely
                             string strError = "";
-                            bRequestSent = m_CommMethods.fnShouldCommunicateSecurely(m_objCommunicationKeys, m_strGWPWebServiceURL, out strError);
+                            bSecureRequest = m_CommMethods.fnShouldCommunicateSecurely(m_objCommunicationKeys, m_strGWPWebServiceURL, out strError);
 
                             // An error from the check is parsed as if the server had replied. It
                             // therefore reaches callers through the same result fields.
@@ -502,7 +502,7 @@ namespace CommunicationLayer_GWPAuth
                             }
                             else
                             {
-                                if (!bRequestSent)
+                                if (!bSecureRequest)
                                 {//Normal Communication
                                     strResult = objService.fnExecuteCommand(strObjectName, strCommand, strXMLParameters);
                                 }
@@ -561,7 +561,7 @@ namespace CommunicationLayer_GWPAuth
                         }
 
                         //If the constants for key refresh exists, try to refresh the keys from the server
-                        if (bRequestSent && !objEventArgs.m_bResult && objEventArgs.m_strMessage.Equals(KCommunicationConstants.REFRESH_KEYS, StringComparison.OrdinalIgnoreCase))
+                        if (bSecureRequest && !objEventArgs.m_bResult && objEventArgs.m_strMessage.Equals(KCommunicationConstants.REFRESH_KEYS, StringComparison.OrdinalIgnoreCase))
                         {
                             strProxySettingsError = "";
                             string strError = "";
@@ -652,10 +652,10 @@ namespace CommunicationLayer_GWPAuth
             try
             {
                 IWebProxy proxy = WebRequest.GetSystemWebProxy();
-                Uri _proxy = new Uri(objService.Url);
-                Uri uri = proxy.GetProxy(_proxy);
+                Uri uriService = new Uri(objService.Url);
+                Uri uriProxy = proxy.GetProxy(uriService);
 
-                if (_proxy != uri)
+                if (uriService != uriProxy)
                 {
                     // The logged-on user's credentials answer the proxy's authentication
                     // challenge.
@@ -693,10 +693,10 @@ namespace CommunicationLayer_GWPAuth
             try
             {
                 IWebProxy proxy = WebRequest.GetSystemWebProxy();
-                Uri _proxy = new Uri(objService.Url);
-                Uri uri = proxy.GetProxy(_proxy);
+                Uri uriService = new Uri(objService.Url);
+                Uri uriProxy = proxy.GetProxy(uriService);
 
-                if (_proxy != uri)
+                if (uriService != uriProxy)
                 {
                     proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
 
@@ -825,10 +825,10 @@ namespace CommunicationLayer_GWPAuth
             try
             {
                 IWebProxy proxy = WebRequest.GetSystemWebProxy();
-                Uri _proxy = new Uri(objService.Url);
-                Uri uri = proxy.GetProxy(_proxy);
+                Uri uriService = new Uri(objService.Url);
+                Uri uriProxy = proxy.GetProxy(uriService);
 
-                if (_proxy != uri)
+                if (uriService != uriProxy)
                 {
                     proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
 
