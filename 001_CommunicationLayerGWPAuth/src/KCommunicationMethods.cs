@@ -225,8 +225,7 @@ namespace CommunicationLayer_GWPAuth
                                 objGALVOLINFile.InputData = Convert.FromBase64String(xnPublicKey.InnerText);
                                 if (objGALVOLINFile.fnRestoreFromBuffer(objCommunicationKeys.ClientCommKeys.ClientName, objCommunicationKeys.ClientCommKeys.PrivateKey) == 0)
                                 {
-                                    var strPublicKey = KCommunicationUtility.fnConvertFromBase64ForUTF8(Convert.ToBase64String(objGALVOLINFile.OutputData));
-                                    objServerKeys.PublicKey = strPublicKey;
+                                    objServerKeys.PublicKey = KCommunicationUtility.fnConvertFromBase64ForUTF8(Convert.ToBase64String(objGALVOLINFile.OutputData));
                                     bResult = true;
                                 }
                             }
@@ -301,7 +300,7 @@ namespace CommunicationLayer_GWPAuth
                 
                 GALVOLIN.SecuredDocument objSecureDocument = new GALVOLIN.SecuredDocument() 
                     { 
-                        Name="SecuredParams",  
+                        Name=KCommunicationConstants.SECURE_DOCUMENT_NAME,  
                         Type= GALVOLIN.GXKFILETYPE.GXKFILE_SPECIAL_COMMUNICATION
                     };
                 objGALVOLINFile.fnAddDocument(objSecureDocument);
@@ -341,8 +340,7 @@ namespace CommunicationLayer_GWPAuth
                 XmlNode xnSGWP = xmlResult.SelectSingleNode("sgwp");
                 if (xnSGWP != null)
                 {
-                    String strResponseBase64 = xnSGWP.InnerText;
-                    objGALVOLINFile.InputData = Convert.FromBase64String(strResponseBase64);
+                    objGALVOLINFile.InputData = Convert.FromBase64String(xnSGWP.InnerText);
                     if (objGALVOLINFile.fnRestoreFromBuffer(objCommunicationKeys.ClientCommKeys.ClientName, objCommunicationKeys.ClientCommKeys.PrivateKey) == 0)
                     {
                         strResult = Encoding.UTF8.GetString(objGALVOLINFile.OutputData);
@@ -400,7 +398,7 @@ namespace CommunicationLayer_GWPAuth
             {
                 if (String.IsNullOrEmpty(strError))
                 {
-                    strResult = @"<gwp><result>false</result><message>Unable to communicate with server in a secure way</message><data></data></gwp>";
+                    strResult = @"<gwp><result>false</result><message>" + KCommunicationConstants.UNABLE_TO_COMMUNICATE_SECURELY + @"</message><data></data></gwp>";
                 }
                 else
                 {
