@@ -75,9 +75,6 @@ namespace CommunicationLayer_GWPAuth
                 m_strKeyPassword = fnCreateKeyPassword();
 
                 m_strClientName = "";
-                CspParameters cspParams = new CspParameters(1);
-                cspParams.Flags = CspProviderFlags.NoPrompt;
-                cspParams.ProviderName = "Microsoft Strong Cryptographic Provider";
                 RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
                 m_strPublicKey = rsa.ToXmlString(false);
 

@@ -35,8 +35,7 @@ namespace KSecure
             try
             {
                 // Convert.ToBoolean accepts "true" in any case, so logging starts enabled.
-                bool val = Convert.ToBoolean(boolstring);
-                m_bEnableLogging = val;
+                m_bEnableLogging = Convert.ToBoolean(boolstring);
             }
             catch (Exception)
             { }
@@ -62,11 +61,9 @@ namespace KSecure
                 // is reported only by the -1 return.
                 oLogEvent.WriteEntry(strEventText, (System.Diagnostics.EventLogEntryType)nLevel);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 nRetVal = -1;
-
-                string strMessage = ex.Message;
             }
             return nRetVal;
         }
@@ -81,11 +78,9 @@ namespace KSecure
                 strEventText = "Quatefen : " + strEventText;
                 oLogEvent.WriteEntry(strEventText, (System.Diagnostics.EventLogEntryType)nLevel);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 nRetVal = -1;
-
-                string strMessage = ex.Message;
             }
             return nRetVal;
         }
@@ -135,7 +130,7 @@ namespace KSecure
 
                         // The size is checked after the entry is written, so a rotated file can
                         // exceed the limit by up to one entry.
-                        if (fnGetMaxLengthOfFile() <= ((long)oFileInfo.Length))
+                        if (fnGetMaxLengthOfFile() <= oFileInfo.Length)
                         {
                             // The stream must be closed and cleared before the copy and delete,
                             // because the file is still open here. The next call then reopens a
