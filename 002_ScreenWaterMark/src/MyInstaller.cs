@@ -31,9 +31,9 @@ namespace ScreenWaterMark
             base.Commit(savedState);
             try
             {
-                var appPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quatefen"), "swm.log");
-                Directory.CreateDirectory(Path.GetDirectoryName(appPath));
-                m_EventLogger = new KEventLogger(appPath);
+                var logPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quatefen"), "swm.log");
+                Directory.CreateDirectory(Path.GetDirectoryName(logPath));
+                m_EventLogger = new KEventLogger(logPath);
                 m_EventLogger.FileSizeInKb = 2048;
                 m_EventLogger.NoOfBackups = 5;
 
@@ -81,17 +81,17 @@ namespace ScreenWaterMark
             base.Uninstall(savedState);
             try
             {
-                var appPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quatefen"), "swm.log");
-                Directory.CreateDirectory(Path.GetDirectoryName(appPath));
-                m_EventLogger = new KEventLogger(appPath);
+                var logPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quatefen"), "swm.log");
+                Directory.CreateDirectory(Path.GetDirectoryName(logPath));
+                m_EventLogger = new KEventLogger(logPath);
                 m_EventLogger.FileSizeInKb = 2048;
                 m_EventLogger.NoOfBackups = 5;
 
                 m_EventLogger.fnLog("Uninstalling .InstallState file ", KEventLogger.INFORMATION, false);
-                string output = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "SWMG.InstallState");
-                if (File.Exists(output))
+                string installStatePath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "SWMG.InstallState");
+                if (File.Exists(installStatePath))
                 {
-                    File.Delete(output);
+                    File.Delete(installStatePath);
                 }
             }
             catch (System.Exception e)
