@@ -11,7 +11,7 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// The library's jobs, through KCommunicationsLayer as a caller uses it, against the GWP
+    /// The library's commands, through KCommunicationsLayer as a caller uses it, against the GWP
     /// stand-in server on a free loopback port.
     /// </summary>
     public class CommunicationLayerTests : IClassFixture<CommunicationLayerTests.ServerFixture>
