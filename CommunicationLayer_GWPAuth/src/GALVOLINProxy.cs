@@ -21,17 +21,14 @@ namespace CommunicationLayer_GWPAuth
         {
             get
             {
-                string strUsername = m_strUsername;
-                string strPassword = m_strPassword;
-
-                if (!string.IsNullOrEmpty(strUsername))
+                if (!string.IsNullOrEmpty(m_strUsername))
                 {
                     if (m_objEventLogger != null)
                     {
                         m_objEventLogger.fnLog("In get method for Credentials, Setting credentials provided by user.", KEventLogger.INFORMATION, false, null);
                     }
 
-                    return new NetworkCredential(strUsername, strPassword);
+                    return new NetworkCredential(m_strUsername, m_strPassword);
                 }
 
                 if (m_objEventLogger != null)
@@ -55,14 +52,12 @@ namespace CommunicationLayer_GWPAuth
         /// </summary>
         public Uri GetProxy(Uri destination)
         {
-            string strProxyUri = m_strProxyURI;
-
             if (m_objEventLogger != null)
             {
-                m_objEventLogger.fnLog("In get method for Proxy, Returning ." + strProxyUri, KEventLogger.INFORMATION, false, null);
+                m_objEventLogger.fnLog("In get method for Proxy, Returning ." + m_strProxyURI, KEventLogger.INFORMATION, false, null);
             }
 
-            return new Uri(strProxyUri);
+            return new Uri(m_strProxyURI);
         }
 
         /// <summary>

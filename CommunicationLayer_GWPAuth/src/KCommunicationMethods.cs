@@ -75,7 +75,7 @@ namespace CommunicationLayer_GWPAuth
         /// <returns></returns>
         internal bool fnShouldCommunicateSecurely(KCommunicationKeys objCommunicationKeys, String strGWPWebServiceURL, out string strError)
         {
-            bool bShouldUse = false, bResult = true;
+            bool bShouldUse = false, bFetchKeys = true;
 
             strError = "";
             try
@@ -88,18 +88,18 @@ namespace CommunicationLayer_GWPAuth
                     {
                         if(!String.IsNullOrEmpty(objServerKeys.PublicKey))
                         {
-                            bResult = false;
+                            bFetchKeys = false;
                             bShouldUse = true;
                         }
                     }
                     else
                     {
-                        bResult = false;
+                        bFetchKeys = false;
                         bShouldUse = false;
                     }
                 }
 
-                if (bResult)
+                if (bFetchKeys)
                 {
                     if (eventLogger != null)
                         eventLogger.fnLog("Server public key not found in memory cache, fetching from net", KSecure.KEventLogger.INFORMATION);
